@@ -91,7 +91,7 @@ namespace TeleportEverything
         private void OnDestroy()
         {
             // This removes only patches registered under PluginGUID.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGUID);
         }
 
         private void Update()
