@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using Example;
+using TeleportEverything;
+using Xunit;
+
+namespace TeleportEverything.Tests
+{
+    /// <summary>
+    /// Loads the plug-in once, as the loader does, in a game folder of its own whose settings file
+    /// already holds one value.
+    /// </summary>
+    public sealed class PluginFixture
+    {
+        public PluginFixture()
+        {
+            Paths.GameRootPath = Path.Combine(Path.GetTempPath(), "teleporteverything-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, TeleportEverythingPlugin.PluginGUID + ".cfg"), "[Allies]\nSearchRadius = 12\n");
+            World.LoadPlugin();
+        }
+    }
+
+    [CollectionDefinition("plugin")]
+    public class PluginCollection : ICollectionFixture<PluginFixture>
+    {
+    }
+
+    /// <summary>
+    /// Each test starts from an empty world and the settings as loaded, and reads what was logged.
+    /// </summary>
+    [Collection("plugin")]
+    public abstract class PluginTest : IDisposable
+    {
+        private readonly List<Action> restore = new List<Action>();
+        private readonly TextWriter console = Console.Out;
+        private readonly StringWriter log = new StringWriter();
+
+        protected PluginTest()
+        {
+            World.Clear();
+            Console.SetOut(log);
+        }
+
+        protected string Log => log.ToString();
+
+        protected static List<(MessageHud.MessageType Type, string Text)> Shown => MessageHud.instance.m_shown;
+
+        /// <summary>
+        /// Changes a setting as a user would; it is put back after the test.
+        /// </summary>
+        protected void Set<T>(string section, string key, T value)
+        {
+            var entry = TeleportEverythingPlugin.Instance.Config.Bind(section, key, value, "");
+            var old = entry.Value;
+            restore.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        public void Dispose()
+        {
+            restore.ForEach(undo => undo());
+            Console.SetOut(console);
+            World.Clear();
+        }
+    }
+}
