@@ -4,6 +4,7 @@ using System.IO;
 using BepInEx;
 using Example;
 using TeleportEverything;
+using UnityEngine;
 using Xunit;
 
 namespace TeleportEverything.Tests
@@ -44,6 +45,10 @@ namespace TeleportEverything.Tests
             Console.SetOut(log);
         }
 
+        protected static readonly Vector3 Exit = new Vector3(400f, 0f, 400f);
+        protected Player player;
+        protected TeleportWorld portal;
+
         protected string Log => log.ToString();
 
         protected static List<(MessageHud.MessageType Type, string Text)> Shown => MessageHud.instance.m_shown;
@@ -55,9 +60,28 @@ namespace TeleportEverything.Tests
         {
             var entry = TeleportEverythingPlugin.Instance.Config.Bind(section, key, value, "");
             var old = entry.Value;
-            restore.Add(() => entry.Value = old);
+            restore.Insert(0, () => entry.Value = old);
             entry.Value = value;
         }
+
+        /// <summary>
+        /// A player before a portal on open ground; the linked portal stands at Exit, raised by
+        /// exitHeight.
+        /// </summary>
+        protected void PortalScene(float exitHeight = 0f)
+        {
+            World.Solid("terrain", new Vector3(0f, -0.5f, 0f), new Vector3(2000f, 1f, 2000f));
+            player = World.AddPlayer("Ragnar", new Vector3(0f, 0f, 2f));
+            portal = World.AddPortals(Vector3.zero, Exit + Vector3.up * exitHeight).Item1;
+        }
+
+        protected void UsePortal(float seconds = 3f)
+        {
+            portal.Teleport(player);
+            World.Frames(seconds);
+        }
+
+        protected static bool Arrived(Component traveller) => Vector3.Distance(traveller.transform.position, Exit) < 20f;
 
         public void Dispose()
         {
