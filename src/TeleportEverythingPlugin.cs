@@ -807,6 +807,7 @@ namespace TeleportEverything
                 {
                     Instance?.Logger.LogInfo($"[TeleportEverything CartTransport] Dungeon arrival: cart '{cart.name}' placed safely nearby, left detached (auto-reattach skipped for dungeon arrivals - see comment above).");
                     ShowTransportMessage(__instance, LocalizeMessage("ixtalix_te_msg_cart_arrived_detached"));
+                    StartCartGroundWait(cart);
                 }
                 else
                 {
@@ -818,10 +819,11 @@ namespace TeleportEverything
                 }
 
                 if (pendingReattachWasDungeon) StartDungeonArrivalFallWatch(__instance.transform.position);
+                // Bodies are released in every other branch that found the cart, including a failed
+                // CanAttach. After a dungeon door the ground wait holds the cart until it releases it.
+                if (!pendingReattachWasDungeon)
+                    foreach (var rb in cart.GetComponentsInChildren<Rigidbody>()) rb.isKinematic = false;
                 pendingReattachWasDungeon = false;
-                // Bodies are released in every branch that found the cart, including a failed
-                // CanAttach.
-                foreach (var rb in cart.GetComponentsInChildren<Rigidbody>()) rb.isKinematic = false;
             }
         }
 
