@@ -65,6 +65,8 @@ public class Player : Humanoid
 
     private void Update()
     {
+        // Other players are run by their own clients.
+        if (this != m_localPlayer) return;
         UpdateTeleport(Time.deltaTime);
     }
 
