@@ -57,11 +57,11 @@ namespace TeleportEverything.Tests
         {
             World.Give(player.GetInventory(), "CopperOre", 10, teleportable: false);
             Set("General", "Enabled", false);
-            World.Frames(2f);
+            World.Frames(2.5f);
             player.IsTeleportable();
             player.IsTeleportable();
             Assert.Single(Log.Split('\n'), line => line.Contains("blocked by restricted item"));
-            World.Frames(2f);
+            World.Frames(2.5f);
             player.IsTeleportable();
             Assert.Equal(2, Log.Split('\n').Count(line => line.Contains("blocked by restricted item")));
         }
