@@ -22,8 +22,8 @@ namespace Example
             World.Give(inventory, "CopperOre", 30, teleportable: false);
             World.Give(inventory, "Wood", 50);
             World.Give(inventory, "DragonEgg", 1, teleportable: false);
-            var (portal, _) = World.AddPortals(Vector3.zero, new Vector3(400f, 0f, 400f));
-            var door = World.AddDungeonDoor(new Vector3(400f, 0f, 410f), "Crypt2(Clone)", new Vector3(0f, 5000f, 0f));
+            var (portal, _) = World.AddPortals(Vector3.zero, new Vector3(400f, 0f, 400f), exitYaw: 90f);
+            var door = World.AddDungeonDoor(new Vector3(410f, 0f, 400f), "Crypt2(Clone)", new Vector3(0f, 5000f, 0f));
             var creatures = new List<Character>
             {
                 World.AddCreature("Wolf", new Vector3(2f, 0f, 3f), tamed: true, follows: "Ragnar"),
@@ -56,8 +56,6 @@ namespace Example
             foreach (var creature in creatures) Console.WriteLine($"{creature.name} at {creature.transform.position}");
             Console.WriteLine($"Cart at {cart.transform.position}, attached: {cart.IsAttached(player)}, cargo: {World.Describe(cart.m_container.GetInventory())}");
             Console.WriteLine("Inventory: " + World.Describe(player.GetInventory()));
-            foreach (var (type, text) in MessageHud.instance.m_shown) Console.WriteLine($"Message ({type}): {text}");
-            MessageHud.instance.m_shown.Clear();
         }
     }
 }

@@ -84,21 +84,23 @@ namespace Example
         }
 
         /// <summary>
-        /// Two linked portals, each with its ambient sound under it.
+        /// Two linked portals, each with its ambient sound under it; the second is turned by
+        /// exitYaw degrees.
         /// </summary>
-        public static (TeleportWorld, TeleportWorld) AddPortals(Vector3 a, Vector3 b)
+        public static (TeleportWorld, TeleportWorld) AddPortals(Vector3 a, Vector3 b, float exitYaw = 0f)
         {
-            var first = AddPortal(a);
-            var second = AddPortal(b);
+            var first = AddPortal(a, Quaternion.identity);
+            var second = AddPortal(b, Quaternion.Euler(0f, exitYaw, 0f));
             first.m_target = second;
             second.m_target = first;
             return (first, second);
         }
 
-        private static TeleportWorld AddPortal(Vector3 pos)
+        private static TeleportWorld AddPortal(Vector3 pos, Quaternion rot)
         {
             var go = new GameObject("portal_wood");
             go.transform.position = pos;
+            go.transform.rotation = rot;
             var portal = go.AddComponent<TeleportWorld>();
             var sound = new GameObject("sfx_portal_loop");
             sound.transform.parent = go.transform;

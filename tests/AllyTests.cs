@@ -17,8 +17,9 @@ namespace TeleportEverything.Tests
         private string HoverText => Traverse.Create(portal).Method("GetHoverText").GetValue<string>();
 
         /// <summary>
-        /// A wolf following the player, a named boar that takes no commands, a lox, a wolf that
-        /// follows another player and a wild neck; which of them went.
+        /// A wolf following the player, a named boar that takes no commands, a lox beyond the
+        /// player's reach but within the portal's, a wolf that follows another player and a wild
+        /// neck; which of them went.
         /// </summary>
         private string Herd()
         {
@@ -26,7 +27,7 @@ namespace TeleportEverything.Tests
             {
                 World.AddCreature("Wolf", new Vector3(2f, 0f, 0f), tamed: true, follows: "Ragnar"),
                 World.AddCreature("Boar", new Vector3(-2f, 0f, 0f), tamed: true, tamedName: "Snout", commandable: false),
-                World.AddCreature("Lox", new Vector3(0f, 0f, -3f), tamed: true),
+                World.AddCreature("Lox", new Vector3(0f, 0f, -11f), tamed: true),
                 World.AddCreature("Wolf_of_Bjorn", new Vector3(3f, 0f, 3f), tamed: true, follows: "Bjorn"),
                 World.AddCreature("Neck", new Vector3(-3f, 0f, 3f)),
             };

@@ -40,11 +40,15 @@ namespace TeleportEverything.Tests
         [Fact]
         public void CartGoesThroughThePortalAndIsReattached()
         {
-            Travel();
-            Assert.Equal(new Vector3(400f, 0f, 405f), player.transform.position);
-            Assert.True(CartCame);
+            World.Clear();
+            PortalScene(exitYaw: 90f);
+            var cart = World.AddAttachedCart(player);
+            UsePortal();
+            // The exit faces east: 2 m before the portal, then 3 m more for the cart.
+            Assert.InRange(Vector3.Distance(new Vector3(405f, 0f, 400f), player.transform.position), 0f, 0.01f);
+            Assert.InRange(Vector3.Distance(cart.transform.position, player.transform.position), 0f, 5f);
             Assert.True(cart.IsAttached(player));
-            Assert.False(Kinematic);
+            Assert.False(cart.GetComponent<Rigidbody>().isKinematic);
             Assert.Contains(Shown, m => m.Text == "Your cart came with you and is attached again.");
         }
 

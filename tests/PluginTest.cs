@@ -66,13 +66,13 @@ namespace TeleportEverything.Tests
 
         /// <summary>
         /// A player before a portal on open ground; the linked portal stands at Exit, raised by
-        /// exitHeight.
+        /// exitHeight and turned by exitYaw.
         /// </summary>
-        protected void PortalScene(float exitHeight = 0f)
+        protected void PortalScene(float exitHeight = 0f, float exitYaw = 0f)
         {
             World.Solid("terrain", new Vector3(0f, -0.5f, 0f), new Vector3(2000f, 1f, 2000f));
             player = World.AddPlayer("Ragnar", new Vector3(0f, 0f, 2f));
-            portal = World.AddPortals(Vector3.zero, Exit + Vector3.up * exitHeight).Item1;
+            portal = World.AddPortals(Vector3.zero, Exit + Vector3.up * exitHeight, exitYaw).Item1;
         }
 
         protected void UsePortal(float seconds = 3f)
