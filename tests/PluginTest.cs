@@ -13,7 +13,7 @@ namespace TeleportEverything.Tests
     /// Loads the plug-in once, as the loader does, in a game folder of its own whose settings file
     /// already holds one value.
     /// </summary>
-    public sealed class PluginFixture
+    public sealed class PluginFixture : IDisposable
     {
         public PluginFixture()
         {
@@ -22,6 +22,8 @@ namespace TeleportEverything.Tests
             File.WriteAllText(Path.Combine(Paths.ConfigPath, TeleportEverythingPlugin.PluginGUID + ".cfg"), "[Allies]\nSearchRadius = 12\n");
             World.LoadPlugin();
         }
+
+        public void Dispose() => Directory.Delete(Paths.GameRootPath, true);
     }
 
     [CollectionDefinition("plugin")]
