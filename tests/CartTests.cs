@@ -8,7 +8,7 @@ namespace TeleportEverything.Tests
 {
     public class CartTests : PluginTest
     {
-        private readonly Vagon cart;
+        private Vagon cart;
 
         public CartTests()
         {
@@ -42,13 +42,13 @@ namespace TeleportEverything.Tests
         {
             World.Clear();
             PortalScene(exitYaw: 90f);
-            var cart = World.AddAttachedCart(player);
+            cart = World.AddAttachedCart(player);
             UsePortal();
             // The exit faces east: 2 m before the portal, then 3 m more for the cart.
             Assert.InRange(Vector3.Distance(new Vector3(405f, 0f, 400f), player.transform.position), 0f, 0.01f);
-            Assert.InRange(Vector3.Distance(cart.transform.position, player.transform.position), 0f, 5f);
+            Assert.True(CartCame);
             Assert.True(cart.IsAttached(player));
-            Assert.False(cart.GetComponent<Rigidbody>().isKinematic);
+            Assert.False(Kinematic);
             Assert.Contains(Shown, m => m.Text == "Your cart came with you and is attached again.");
         }
 
