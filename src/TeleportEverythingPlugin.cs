@@ -1049,7 +1049,8 @@ namespace TeleportEverything
                 string resourcePath = containingAssembly.GetManifestResourceNames().FirstOrDefault(str => str.EndsWith(resourceFileName, StringComparison.Ordinal));
                 if (resourcePath != null)
                 {
-                    containingAssembly.GetManifestResourceStream(resourcePath)?.CopyTo(stream);
+                    using Stream resource = containingAssembly.GetManifestResourceStream(resourcePath);
+                    resource?.CopyTo(stream);
                 }
 
                 // An empty resource is reported as null, the same as a missing one.
