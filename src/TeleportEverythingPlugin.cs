@@ -217,8 +217,7 @@ namespace TeleportEverything
                 }
 
                 bool isFollowing = IsFollowing(character, playerName);
-                Tameable tam = tameable;
-                bool canReceiveCommands = tam != null && tam.m_commandable;
+                bool canReceiveCommands = tameable.m_commandable;
                 bool eligible;
                 switch (mode)
                 {
