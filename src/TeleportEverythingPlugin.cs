@@ -336,7 +336,7 @@ namespace TeleportEverything
                 if (pendingAllyReattachIds.Count == 0) return;
                 if (!ModEnabled.Value) return;
 
-                var completedRemovals = new List<PendingAllyReattach>();
+                var stillPending = new List<PendingAllyReattach>();
                 foreach (var pending in pendingAllyReattachIds)
                 {
                     var obj = ZNetScene.instance.FindInstance(pending.Id);
@@ -351,7 +351,7 @@ namespace TeleportEverything
                             // next UpdateTeleport call looks for them again until they appear or
                             // their age reaches AllyReattachGraceSeconds. With a grace of 0 the
                             // warning fires on the first miss.
-                            completedRemovals.Add(pending);
+                            stillPending.Add(pending);
                         }
                         else
                         {
@@ -382,7 +382,7 @@ namespace TeleportEverything
                 // enumerated. Grounded creatures and expired misses leave it; only misses still
                 // within the grace period stay.
                 pendingAllyReattachIds.Clear();
-                pendingAllyReattachIds.AddRange(completedRemovals);
+                pendingAllyReattachIds.AddRange(stillPending);
             }
         }
 
