@@ -257,7 +257,7 @@ namespace TeleportEverything
         /// <summary>
         /// A creature moved during a teleport, waiting to be grounded once the teleport has finished.
         /// </summary>
-        private struct PendingAllyReattach
+        private struct PendingCreatureReattach
         {
             public readonly ZDOID Id;
             public readonly string Name;
@@ -268,7 +268,7 @@ namespace TeleportEverything
             public readonly long OwnerBeforeClaim;
             public readonly long OwnerAfterClaim;
             public readonly float PlacedAtTime;
-            public PendingAllyReattach(ZDOID id, string name, Vector3 placedAt, long ownerBeforeClaim, long ownerAfterClaim)
+            public PendingCreatureReattach(ZDOID id, string name, Vector3 placedAt, long ownerBeforeClaim, long ownerAfterClaim)
             {
                 Id = id;
                 Name = name;
@@ -280,7 +280,7 @@ namespace TeleportEverything
             }
         }
 
-        private static readonly List<PendingAllyReattach> pendingAllyReattachIds = new List<PendingAllyReattach>();
+        private static readonly List<PendingCreatureReattach> pendingAllyReattachIds = new List<PendingCreatureReattach>();
 
         internal static void TransportAllies(Vector3 fromPos, GameObject followTarget, Vector3 targetPos, Quaternion targetRot, Player player)
         {
@@ -320,7 +320,7 @@ namespace TeleportEverything
                 // the local transform.
                 znv.GetZDO()?.SetPosition(desiredPos);
                 ZDOMan.instance?.ForceSendZDO(znv.GetZDO().m_uid);
-                pendingAllyReattachIds.Add(new PendingAllyReattach(znv.GetZDO().m_uid, character.name, desiredPos, ownerBeforeClaim, ownerAfterClaim));
+                pendingAllyReattachIds.Add(new PendingCreatureReattach(znv.GetZDO().m_uid, character.name, desiredPos, ownerBeforeClaim, ownerAfterClaim));
                 Instance?.Logger.LogInfo($"[TeleportEverything AllyTransport] Teleported '{character.name}' to {desiredPos} (pending final ground placement).");
             }
         }
@@ -336,7 +336,7 @@ namespace TeleportEverything
                 if (pendingAllyReattachIds.Count == 0) return;
                 if (!ModEnabled.Value) return;
 
-                var stillPending = new List<PendingAllyReattach>();
+                var stillPending = new List<PendingCreatureReattach>();
                 foreach (var pending in pendingAllyReattachIds)
                 {
                     var obj = ZNetScene.instance.FindInstance(pending.Id);
@@ -1095,7 +1095,7 @@ namespace TeleportEverything
         private static Vector3? activePortalPosition;
         private static bool activePortalAllowsAllItems;
 
-        private static readonly List<PendingAllyReattach> pendingEnemyReattachIds = new List<PendingAllyReattach>();
+        private static readonly List<PendingCreatureReattach> pendingEnemyReattachIds = new List<PendingCreatureReattach>();
 
         private static readonly List<Character> enemyCharacterBuffer = new List<Character>();
 
@@ -1159,7 +1159,7 @@ namespace TeleportEverything
                 if (rb != null) Physics.SyncTransforms();
                 znv.GetZDO()?.SetPosition(placedPos);
                 ZDOMan.instance?.ForceSendZDO(znv.GetZDO().m_uid);
-                pendingEnemyReattachIds.Add(new PendingAllyReattach(znv.GetZDO().m_uid, character.name, placedPos, ownerBeforeClaim, ownerAfterClaim));
+                pendingEnemyReattachIds.Add(new PendingCreatureReattach(znv.GetZDO().m_uid, character.name, placedPos, ownerBeforeClaim, ownerAfterClaim));
                 Instance?.Logger.LogInfo($"[TeleportEverything EnemyTransport] Dragged '{character.name}' to {placedPos} (pending final ground placement).");
             }
         }
