@@ -280,7 +280,7 @@ namespace TeleportEverything
             }
         }
 
-        private static readonly List<PendingCreatureReattach> pendingAllyReattachIds = new List<PendingCreatureReattach>();
+        private static readonly List<PendingCreatureReattach> pendingAllyReattaches = new List<PendingCreatureReattach>();
 
         internal static void TransportAllies(Vector3 fromPos, GameObject followTarget, Vector3 targetPos, Quaternion targetRot, Player player)
         {
@@ -320,7 +320,7 @@ namespace TeleportEverything
                 // the local transform.
                 znv.GetZDO()?.SetPosition(desiredPos);
                 ZDOMan.instance?.ForceSendZDO(znv.GetZDO().m_uid);
-                pendingAllyReattachIds.Add(new PendingCreatureReattach(znv.GetZDO().m_uid, character.name, desiredPos, ownerBeforeClaim, ownerAfterClaim));
+                pendingAllyReattaches.Add(new PendingCreatureReattach(znv.GetZDO().m_uid, character.name, desiredPos, ownerBeforeClaim, ownerAfterClaim));
                 Instance?.Logger.LogInfo($"[TeleportEverything AllyTransport] Teleported '{character.name}' to {desiredPos} (pending final ground placement).");
             }
         }
@@ -333,11 +333,11 @@ namespace TeleportEverything
                 // UpdateTeleport runs every frame. Placement waits until m_teleporting is false,
                 // so creatures are grounded only after the player's own teleport has finished.
                 if (___m_teleporting) return;
-                if (pendingAllyReattachIds.Count == 0) return;
+                if (pendingAllyReattaches.Count == 0) return;
                 if (!ModEnabled.Value) return;
 
                 var stillPending = new List<PendingCreatureReattach>();
-                foreach (var pending in pendingAllyReattachIds)
+                foreach (var pending in pendingAllyReattaches)
                 {
                     var obj = ZNetScene.instance.FindInstance(pending.Id);
                     if (obj == null)
@@ -381,8 +381,8 @@ namespace TeleportEverything
                 // The list is rebuilt after the loop because it cannot change while it is being
                 // enumerated. Grounded creatures and expired misses leave it; only misses still
                 // within the grace period stay.
-                pendingAllyReattachIds.Clear();
-                pendingAllyReattachIds.AddRange(stillPending);
+                pendingAllyReattaches.Clear();
+                pendingAllyReattaches.AddRange(stillPending);
             }
         }
 
@@ -1095,7 +1095,7 @@ namespace TeleportEverything
         private static Vector3? activePortalPosition;
         private static bool activePortalAllowsAllItems;
 
-        private static readonly List<PendingCreatureReattach> pendingEnemyReattachIds = new List<PendingCreatureReattach>();
+        private static readonly List<PendingCreatureReattach> pendingEnemyReattaches = new List<PendingCreatureReattach>();
 
         private static readonly List<Character> enemyCharacterBuffer = new List<Character>();
 
@@ -1159,7 +1159,7 @@ namespace TeleportEverything
                 if (rb != null) Physics.SyncTransforms();
                 znv.GetZDO()?.SetPosition(placedPos);
                 ZDOMan.instance?.ForceSendZDO(znv.GetZDO().m_uid);
-                pendingEnemyReattachIds.Add(new PendingCreatureReattach(znv.GetZDO().m_uid, character.name, placedPos, ownerBeforeClaim, ownerAfterClaim));
+                pendingEnemyReattaches.Add(new PendingCreatureReattach(znv.GetZDO().m_uid, character.name, placedPos, ownerBeforeClaim, ownerAfterClaim));
                 Instance?.Logger.LogInfo($"[TeleportEverything EnemyTransport] Dragged '{character.name}' to {placedPos} (pending final ground placement).");
             }
         }
@@ -1170,12 +1170,12 @@ namespace TeleportEverything
             static void Postfix(bool ___m_teleporting)
             {
                 if (___m_teleporting) return;
-                if (pendingEnemyReattachIds.Count == 0) return;
+                if (pendingEnemyReattaches.Count == 0) return;
                 if (!ModEnabled.Value) return;
 
                 // There is no grace period here: an enemy missing on the first pass after the
                 // teleport is reported and dropped.
-                foreach (var pending in pendingEnemyReattachIds)
+                foreach (var pending in pendingEnemyReattaches)
                 {
                     var obj = ZNetScene.instance.FindInstance(pending.Id);
                     if (obj == null)
@@ -1199,7 +1199,7 @@ namespace TeleportEverything
                     Instance?.Logger.LogInfo($"[TeleportEverything EnemyTransport] Final placement: '{obj.name}' grounded at {placedPos}.");
                 }
                 // All entries are dropped after one pass, found or not.
-                pendingEnemyReattachIds.Clear();
+                pendingEnemyReattaches.Clear();
             }
         }
 
