@@ -897,8 +897,8 @@ namespace TeleportEverything
             static Localizer()
             {
                 // The postfix uses its own Harmony id, so UnpatchAll(PluginGUID) in OnDestroy does
-                // not remove it. The static constructor runs on first use of Localizer, which is the Load
-                // call in Awake.
+                // not remove it. The static constructor runs on first use of Localizer, which is
+                // the Load call in Awake.
                 new Harmony("ixtalix.teleporteverything.localizationmanager").Patch(LoadCsvMethod,
                     postfix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Localizer), nameof(LoadLocalization))));
             }
